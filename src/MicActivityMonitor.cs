@@ -183,7 +183,8 @@ internal static class MicActivityMonitor
         // → 13,361,913,600,000 − 11,644,473,600,000 = 1,717,440,000,000 epoch ms. A missing or
         // non-positive start means no entry.
         return key.GetValue("LastUsedTimeStart") is long start and > 0
-            ? new InUseApp(key.Name, start / TimeSpan.TicksPerMillisecond - FileTimeUnixEpochMs)
+            ? new InUseApp(key.Name[(key.Name.LastIndexOf('\\') + 1)..].Replace('#', '\\'),
+                start / TimeSpan.TicksPerMillisecond - FileTimeUnixEpochMs)
             : null;
     }
 }
