@@ -75,22 +75,22 @@ public class RecordingOptions
         // Audio-only clears display, window, camera and stream settings whatever the command sent.
         // Microphone and system audio still default to true, and camera position, size and
         // rounding are copied even though the camera stays off.
-        var audio = command.AudioOnly ?? false;
+        var audioOnly = command.AudioOnly ?? false;
         return new RecordingOptions
         {
-            AudioOnly = audio,
-            DisplayId = audio ? null : command.Display,
-            WindowId = audio ? null : command.Window,
+            AudioOnly = audioOnly,
+            DisplayId = audioOnly ? null : command.Display,
+            WindowId = audioOnly ? null : command.Window,
             OutputPath = command.Outfile,
             IncludeMic = command.IncludeMic ?? true,
             IncludeSystemAudio = command.IncludeSystemAudio ?? true,
-            IncludeCamera = !audio && (command.IncludeCamera ?? false),
+            IncludeCamera = !audioOnly && (command.IncludeCamera ?? false),
             CameraPosition = command.CameraPosition ?? "bottomRight",
             CameraSize = command.CameraSize ?? "small",
             CameraRounded = command.CameraRounded ?? true,
-            StreamUrl = audio ? null : command.StreamUrl,
-            StreamMode = audio ? null : command.StreamMode,
-            SegmentDuration = audio ? null : command.SegmentDuration,
+            StreamUrl = audioOnly ? null : command.StreamUrl,
+            StreamMode = audioOnly ? null : command.StreamMode,
+            SegmentDuration = audioOnly ? null : command.SegmentDuration,
         };
     }
 }
