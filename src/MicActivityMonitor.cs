@@ -91,9 +91,9 @@ internal static class MicActivityMonitor
                     if (!armed)
                     {
                         // Rearm before reading, so nothing written mid-read is missed.
-                        var r = RegNotifyChangeKeyValue(target.Handle, true,
+                        var error = RegNotifyChangeKeyValue(target.Handle, true,
                             RegNotifyChangeName | RegNotifyChangeLastSet, registryChanged.SafeWaitHandle, true);
-                        if (r != 0) throw new InvalidOperationException($"RegNotifyChangeKeyValue failed ({r})");
+                        if (error != 0) throw new InvalidOperationException($"RegNotifyChangeKeyValue failed ({error})");
                         armed = true;
                     }
 
